@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Net;
 using Facebook;
 using RestSharp;
+using JsonObject = Facebook.JsonObject;
 
 namespace FaceBookUpload
 {
