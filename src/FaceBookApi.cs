@@ -145,7 +145,7 @@ namespace FaceBookUpload
             postData["upload_session_id"] = seesion_id;
             long total = (new FileInfo(videoFile)).Length;
             int buffsize = (int)Math.Max(total / 100, 1048576);
-            string url = string.Format("https://graph-video.facebook.com/{0}/{1}/videos?access_token={2}", faceBookClient.Version, userId, accessToken);
+            string url = string.Format("{3}/{0}/{1}/videos?access_token={2}", faceBookClient.Version, userId, accessToken, Environment.GetEnvironmentVariable("FACEBOOK_GRAPH_VIDEO_URL") ?? "https://graph-video.facebook.com");
             for (long skip = 0; skip < total; )
             {
                 int size = (int)Math.Min(buffsize, total - skip);

@@ -1,0 +1,59 @@
+// Stands in for the Facebook Graph API's user lookup and resumable video upload, and for the trace server.
+// Configuration: Users:<access token> = <user id>; Videos = the folder that finished videos and trace.log go to.
+using System.Collections.Concurrent;
+using System.Text.Json;
+
+var app = WebApplication.Create(args);
+var users = app.Configuration.GetSection("Users");
+string videos = app.Configuration["Videos"];
+var sessions = new ConcurrentDictionary<string, Session>();
+
+IResult Error(string message, int code) => Results.Json(new { error = new { message, type = "OAuthException", code } }, statusCode: 400);
+string NewId() => Random.Shared.NextInt64(100000000000000, 999999999999999).ToString();
+
+app.MapGet("/{version}/me", (string access_token) =>
+    access_token != null && users[access_token] is string id ? Results.Json(new { id }) : Error("Invalid OAuth access token.", 190));
+
+app.MapPost("/{version}/{user}/videos", async (string user, HttpRequest request) =>
+{
+    var form = await request.ReadFormAsync();
+    string Value(string key) => form[key].FirstOrDefault() ?? request.Query[key].FirstOrDefault();
+    string id = Value("access_token") is string token ? users[token] : null;
+    if (id == null || (user != id && user != "me"))
+    {
+        return Error("Invalid OAuth access token.", 190);
+    }
+    Session session;
+    switch (Value("upload_phase"))
+    {
+        case "start":
+            string sessionId = NewId();
+            session = sessions[sessionId] = new Session(NewId(), long.Parse(Value("file_size")), new MemoryStream());
+            return Results.Json(new { video_id = session.VideoId, upload_session_id = sessionId, start_offset = "0", end_offset = session.Size.ToString() });
+        case "transfer":
+            if (!sessions.TryGetValue(Value("upload_session_id") ?? "", out session) || session.Data.Length.ToString() != Value("start_offset"))
+            {
+                return Error("Invalid upload session or start offset.", 100);
+            }
+            await form.Files["video_file_chunk"].CopyToAsync(session.Data);
+            return Results.Json(new { start_offset = session.Data.Length.ToString(), end_offset = session.Size.ToString() });
+        case "finish":
+            if (!sessions.TryGetValue(Value("upload_session_id") ?? "", out session) || session.Data.Length != session.Size)
+            {
+                return Results.Json(new { success = false });
+            }
+            string file = Path.Combine(videos, session.VideoId);
+            await File.WriteAllBytesAsync(file + ".mp4", session.Data.ToArray());
+            var fields = new[] { "title", "description", "content_tags", "published" }.ToDictionary(key => key, Value);
+            await File.WriteAllTextAsync(file + ".json", JsonSerializer.Serialize(fields));
+            return Results.Json(new { success = true });
+    }
+    return Error("Invalid upload_phase.", 100);
+});
+
+app.MapGet("/api/trace/upload/", (HttpRequest request) =>
+    File.AppendAllText(Path.Combine(videos, "trace.log"), request.QueryString.Value + "\n"));
+
+app.Run();
+
+record Session(string VideoId, long Size, MemoryStream Data);
