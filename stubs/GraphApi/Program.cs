@@ -9,21 +9,22 @@ string videos = app.Configuration["Videos"];
 var sessions = new ConcurrentDictionary<string, Session>();
 
 IResult Error(string message, int code) => Results.Json(new { error = new { message, type = "OAuthException", code } }, statusCode: 400);
+string UserOf(string token) => token == null ? null : users[token];
 string NewId() => Random.Shared.NextInt64(100000000000000, 999999999999999).ToString();
 
 app.MapGet("/{version}/me", (string access_token) =>
-    access_token != null && users[access_token] is string id ? Results.Json(new { id }) : Error("Invalid OAuth access token.", 190));
+    UserOf(access_token) is string id ? Results.Json(new { id }) : Error("Invalid OAuth access token.", 190));
 
 app.MapPost("/{version}/{user}/videos", async (string user, HttpRequest request) =>
 {
     var form = await request.ReadFormAsync();
     string Value(string key) => form[key].FirstOrDefault() ?? request.Query[key].FirstOrDefault();
-    string id = Value("access_token") is string token ? users[token] : null;
+    string id = UserOf(Value("access_token"));
     if (id == null || (user != id && user != "me"))
     {
         return Error("Invalid OAuth access token.", 190);
     }
-    Session session;
+    sessions.TryGetValue(Value("upload_session_id") ?? "", out var session);
     switch (Value("upload_phase"))
     {
         case "start":
@@ -31,14 +32,14 @@ app.MapPost("/{version}/{user}/videos", async (string user, HttpRequest request)
             session = sessions[sessionId] = new Session(NewId(), long.Parse(Value("file_size")), new MemoryStream());
             return Results.Json(new { video_id = session.VideoId, upload_session_id = sessionId, start_offset = "0", end_offset = session.Size.ToString() });
         case "transfer":
-            if (!sessions.TryGetValue(Value("upload_session_id") ?? "", out session) || session.Data.Length.ToString() != Value("start_offset"))
+            if (session == null || session.Data.Length.ToString() != Value("start_offset"))
             {
                 return Error("Invalid upload session or start offset.", 100);
             }
             await form.Files["video_file_chunk"].CopyToAsync(session.Data);
             return Results.Json(new { start_offset = session.Data.Length.ToString(), end_offset = session.Size.ToString() });
         case "finish":
-            if (!sessions.TryGetValue(Value("upload_session_id") ?? "", out session) || session.Data.Length != session.Size)
+            if (session == null || session.Data.Length != session.Size)
             {
                 return Results.Json(new { success = false });
             }
