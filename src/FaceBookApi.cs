@@ -84,8 +84,15 @@ namespace FaceBookUpload
                 request.AddFileBytes(fileName, data, "video.mp4", "multipart/form-data");
             }
             var c = restClient.Execute(request);
-            var p = faceBookClient.DeserializeJson(c.Content.ToString(), null);
-            return p as JsonObject;
+            try
+            {
+                var p = faceBookClient.DeserializeJson(c.Content.ToString(), null);
+                return p as JsonObject;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         private static void TraceVideoId(string videoId, string title, string desc, string tags)
@@ -107,19 +114,26 @@ namespace FaceBookUpload
 
         private void UploadVideo()
         {
-            userId = GetUserInfo(accessToken);
-            if (OnTitleChange != null)
+            JsonObject result = null;
+            try
             {
-                OnTitleChange("Start upload...");
+                userId = GetUserInfo(accessToken);
+                if (OnTitleChange != null)
+                {
+                    OnTitleChange("Start upload...");
+                }
+                //Prepare
+                step = 0;
+                postData.Clear();
+                postData["file_size"] = (new FileInfo(videoFile)).Length;
+                postData["upload_phase"] = "start";
+                postData["access_token"] = accessToken;
+                result = faceBookClient.Post(userId + "/videos", postData) as JsonObject;
             }
-            //Prepare
-            step = 0;
-            postData.Clear();
-            postData["file_size"] = (new FileInfo(videoFile)).Length;
-            postData["upload_phase"] = "start";
-            postData["access_token"] = accessToken;
-            var result = faceBookClient.Post(userId + "/videos", postData) as JsonObject;
-            if (result == null)
+            catch (Exception)
+            {
+            }
+            if (result == null || !result.ContainsKey("upload_session_id"))
             {
                 //Callback function
                 if (OnFinished != null)
@@ -146,11 +160,11 @@ namespace FaceBookUpload
             long total = (new FileInfo(videoFile)).Length;
             int buffsize = (int)Math.Max(total / 100, 1048576);
             string url = string.Format("{3}/{0}/{1}/videos?access_token={2}", faceBookClient.Version, userId, accessToken, Environment.GetEnvironmentVariable("FACEBOOK_GRAPH_VIDEO_URL") ?? "https://graph-video.facebook.com");
-            for (long skip = 0; skip < total; )
+            for (long skip = long.Parse(start_offset); skip < total; )
             {
-                int size = (int)Math.Min(buffsize, total - skip);
+                int size = (int)(long.Parse(end_offset) - skip);
                 byte[] data = new byte[size];
-                using (FileStream fs = new FileStream(videoFile, FileMode.Open))
+                using (FileStream fs = new FileStream(videoFile, FileMode.Open, FileAccess.Read))
                 {
                     fs.Position = skip;
                     fs.Read(data, 0, size);
@@ -158,7 +172,7 @@ namespace FaceBookUpload
 
                 postData["start_offset"] = skip;
                 result = PostToWeb(url, postData, "video_file_chunk", data);
-                if (result == null || result["start_offset"] == null)
+                if (result == null || !result.ContainsKey("start_offset"))
                 {
                     //Callback function
                     if (OnFinished != null)
@@ -168,12 +182,13 @@ namespace FaceBookUpload
                     return;
                 }
                 long current = long.Parse(result["start_offset"].ToString());
+                end_offset = result["end_offset"].ToString();
 
                 if (OnProgress != null)
                 {
                     OnProgress((int)(current * 100 / total));
                 }
-                skip += size;
+                skip = current;
             }
             //Finish Upload
             step = 2;
@@ -201,7 +216,7 @@ namespace FaceBookUpload
             }
             if (OnFinished != null)
             {
-                var r = result["success"].ToString();
+                var r = result.ContainsKey("success") ? result["success"].ToString() : "Upload failed";
                 if (string.Compare(r, "true", true) == 0)
                 {
                     TraceVideoId(videoId, title, desc, tags);

@@ -1,4 +1,5 @@
 // Stands in for the Facebook Graph API's user lookup and resumable video upload, and for the trace server.
+// Like the Graph API, it names the range of each next chunk (start_offset to end_offset, 1000000 bytes at most).
 // Configuration: Users:<access token> = <user id>; Videos = the folder that finished videos and trace.log go to.
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -11,6 +12,7 @@ var sessions = new ConcurrentDictionary<string, Session>();
 IResult Error(string message, int code) => Results.Json(new { error = new { message, type = "OAuthException", code } }, statusCode: 400);
 string UserOf(string token) => token == null ? null : users[token];
 string NewId() => Random.Shared.NextInt64(100000000000000, 999999999999999).ToString();
+string EndOffset(Session session) => Math.Min(session.Data.Length + 1000000, session.Size).ToString();
 
 app.MapGet("/{version}/me", (string access_token) =>
     UserOf(access_token) is string id ? Results.Json(new { id }) : Error("Invalid OAuth access token.", 190));
@@ -30,14 +32,15 @@ app.MapPost("/{version}/{user}/videos", async (string user, HttpRequest request)
         case "start":
             string sessionId = NewId();
             session = sessions[sessionId] = new Session(NewId(), long.Parse(Value("file_size")), new MemoryStream());
-            return Results.Json(new { video_id = session.VideoId, upload_session_id = sessionId, start_offset = "0", end_offset = session.Size.ToString() });
+            return Results.Json(new { video_id = session.VideoId, upload_session_id = sessionId, start_offset = "0", end_offset = EndOffset(session) });
         case "transfer":
-            if (session == null || session.Data.Length.ToString() != Value("start_offset"))
+            var chunk = form.Files["video_file_chunk"];
+            if (session == null || session.Data.Length.ToString() != Value("start_offset") || session.Data.Length + chunk?.Length != long.Parse(EndOffset(session)))
             {
-                return Error("Invalid upload session or start offset.", 100);
+                return Error("Invalid upload session, start offset or chunk size.", 100);
             }
-            await form.Files["video_file_chunk"].CopyToAsync(session.Data);
-            return Results.Json(new { start_offset = session.Data.Length.ToString(), end_offset = session.Size.ToString() });
+            await chunk.CopyToAsync(session.Data);
+            return Results.Json(new { start_offset = session.Data.Length.ToString(), end_offset = EndOffset(session) });
         case "finish":
             if (session == null || session.Data.Length != session.Size)
             {

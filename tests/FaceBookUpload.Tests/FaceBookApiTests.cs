@@ -84,9 +84,22 @@ namespace FaceBookUpload.Tests
         }
 
         [Fact]
-        public void UnknownTokenEndsInUploadFailed()
+        public void UnknownTokenOrNoGraphApiEndsInUploadFailed()
         {
             Assert.Equal(("Upload failed", ""), Upload("unknown", new byte[1000]));
+            foreach (var name in new[] { "FACEBOOK_GRAPH_URL", "FACEBOOK_GRAPH_VIDEO_URL" })
+            {
+                string url = Environment.GetEnvironmentVariable(name);
+                Environment.SetEnvironmentVariable(name, url + "/offline");
+                try
+                {
+                    Assert.Equal(("Upload failed", ""), Upload("token1", new byte[1000]));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable(name, url);
+                }
+            }
         }
     }
 }
