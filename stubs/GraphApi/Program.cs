@@ -12,7 +12,7 @@ var sessions = new ConcurrentDictionary<string, Session>();
 IResult Error(string message, int code) => Results.Json(new { error = new { message, type = "OAuthException", code } }, statusCode: 400);
 string UserOf(string token) => token == null ? null : users[token];
 string NewId() => Random.Shared.NextInt64(100000000000000, 999999999999999).ToString();
-string EndOffset(Session session) => Math.Min(session.Data.Length + 1000000, session.Size).ToString();
+long EndOffset(Session session) => Math.Min(session.Data.Length + 1000000, session.Size);
 
 app.MapGet("/{version}/me", (string access_token) =>
     UserOf(access_token) is string id ? Results.Json(new { id }) : Error("Invalid OAuth access token.", 190));
@@ -32,15 +32,15 @@ app.MapPost("/{version}/{user}/videos", async (string user, HttpRequest request)
         case "start":
             string sessionId = NewId();
             session = sessions[sessionId] = new Session(NewId(), long.Parse(Value("file_size")), new MemoryStream());
-            return Results.Json(new { video_id = session.VideoId, upload_session_id = sessionId, start_offset = "0", end_offset = EndOffset(session) });
+            return Results.Json(new { video_id = session.VideoId, upload_session_id = sessionId, start_offset = "0", end_offset = EndOffset(session).ToString() });
         case "transfer":
             var chunk = form.Files["video_file_chunk"];
-            if (session == null || session.Data.Length.ToString() != Value("start_offset") || session.Data.Length + chunk?.Length != long.Parse(EndOffset(session)))
+            if (session == null || session.Data.Length.ToString() != Value("start_offset") || session.Data.Length + chunk?.Length != EndOffset(session))
             {
                 return Error("Invalid upload session, start offset or chunk size.", 100);
             }
             await chunk.CopyToAsync(session.Data);
-            return Results.Json(new { start_offset = session.Data.Length.ToString(), end_offset = EndOffset(session) });
+            return Results.Json(new { start_offset = session.Data.Length.ToString(), end_offset = EndOffset(session).ToString() });
         case "finish":
             if (session == null || session.Data.Length != session.Size)
             {
