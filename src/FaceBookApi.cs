@@ -22,7 +22,7 @@ namespace FaceBookUpload
         private int step = 0;
 
         private string videoId = null;
-        private string seesion_id = null;
+        private string session_id = null;
         private string start_offset = null;
         private string end_offset = null;
         public string VideoUrl = "";
@@ -144,7 +144,7 @@ namespace FaceBookUpload
             }
             //参数初始化
             videoId = result["video_id"] as string;
-            seesion_id = result["upload_session_id"] as string;
+            session_id = result["upload_session_id"] as string;
             start_offset = result["start_offset"] as string;
             end_offset = result["end_offset"] as string;
 
@@ -156,7 +156,7 @@ namespace FaceBookUpload
             }
             postData.Clear();
             postData["upload_phase"] = "transfer";
-            postData["upload_session_id"] = seesion_id;
+            postData["upload_session_id"] = session_id;
             long total = (new FileInfo(videoFile)).Length;
             int buffsize = (int)Math.Max(total / 100, 1048576);
             string url = string.Format("{3}/{0}/{1}/videos?access_token={2}", faceBookClient.Version, userId, accessToken, Environment.GetEnvironmentVariable("FACEBOOK_GRAPH_VIDEO_URL") ?? "https://graph-video.facebook.com");
@@ -198,7 +198,7 @@ namespace FaceBookUpload
             }
             postData.Clear();
             postData["upload_phase"] = "finish";
-            postData["upload_session_id"] = seesion_id;
+            postData["upload_session_id"] = session_id;
             postData["title"] = title;
             postData["description"] = desc;
             postData["content_tags"] = tags;
