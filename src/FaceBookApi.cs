@@ -83,11 +83,10 @@ namespace FaceBookUpload
             {
                 request.AddFileBytes(fileName, data, "video.mp4", "multipart/form-data");
             }
-            var c = restClient.Execute(request);
+            var response = restClient.Execute(request);
             try
             {
-                var p = faceBookClient.DeserializeJson(c.Content.ToString(), null);
-                return p as JsonObject;
+                return faceBookClient.DeserializeJson(response.Content, null) as JsonObject;
             }
             catch (Exception)
             {
@@ -158,7 +157,6 @@ namespace FaceBookUpload
             postData["upload_phase"] = "transfer";
             postData["upload_session_id"] = session_id;
             long total = (new FileInfo(videoFile)).Length;
-            int buffsize = (int)Math.Max(total / 100, 1048576);
             string url = string.Format("{3}/{0}/{1}/videos?access_token={2}", faceBookClient.Version, userId, accessToken, Environment.GetEnvironmentVariable("FACEBOOK_GRAPH_VIDEO_URL") ?? "https://graph-video.facebook.com");
             for (long skip = long.Parse(start_offset); skip < total; )
             {
@@ -216,15 +214,15 @@ namespace FaceBookUpload
             }
             if (OnFinished != null)
             {
-                var r = result.ContainsKey("success") ? result["success"].ToString() : "Upload failed";
-                if (string.Compare(r, "true", true) == 0)
+                var success = result.ContainsKey("success") ? result["success"].ToString() : "Upload failed";
+                if (string.Compare(success, "true", true) == 0)
                 {
                     TraceVideoId(videoId, title, desc, tags);
                     OnFinished("", "https://www.facebook.com/" + videoId);
                 }
                 else
                 {
-                    OnFinished(r, "");
+                    OnFinished(success, "");
                 }
             }
         }
